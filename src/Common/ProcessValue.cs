@@ -1,0 +1,8 @@
+namespace Common
+{
+	public class ProcessValue
+	{
+		public string Name { get; set; }
+		public long Value { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace Common
+{
+	public enum Resource
+	{
+		Cpu,
+		Mem,
+		FileIO,
+		NetworkIO,
+		HDD,
+		Processes,
+		Threads
+	}
+}
