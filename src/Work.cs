@@ -256,8 +256,8 @@ namespace StatsRecorder
 						Value = 100 - drive.TotalFreeSpace*100 / drive.TotalSize
 					});
 
-					capacity += drive.TotalSize;
-					// Summed in MB, while capacity is summed in bytes.
+					capacity += drive.TotalSize / 1048576;
+					// Summed in MB, as capacity is.
 					freeSpace += (drive.TotalSize - drive.TotalFreeSpace) / 1048576;
 				}
 				result.Data.Add(new ResData {

@@ -47,6 +47,10 @@ namespace StatsRecorder.Tests
 			Assert.InRange (mem.Value, 1, mem.MaxValue - 1);
 			Assert.NotEmpty (mem.Processes);
 			Assert.NotEmpty (data.Data [2].Processes);
+			// HDD's Value and MaxValue are in one unit, so their ratio is the drive's percent full.
+			var hdd = data.Data [4];
+			if (hdd.Processes.Count == 1)
+				Assert.InRange (hdd.Value * 100 / hdd.MaxValue, hdd.Processes [0].Value - 1, hdd.Processes [0].Value + 1);
 			Assert.True (data.Data [5].Value > 0);
 			Assert.True (data.Data [6].Value > 0);
 		}
