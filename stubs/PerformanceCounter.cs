@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace System.Diagnostics
 {
-	public class PerformanceCounterCategory
+	internal class PerformanceCounterCategory
 	{
 		readonly string categoryName;
 
@@ -33,7 +33,7 @@ namespace System.Diagnostics
 		}
 	}
 
-	public class PerformanceCounter : IDisposable
+	internal class PerformanceCounter : IDisposable
 	{
 		// Linux counts a process's CPU time in ticks of 1/100 s.
 		const double TicksPerSecond = 100;
