@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using Common;
 using Newtonsoft.Json;
-using StatsRecorder;
 using Xunit;
 
 namespace StatsRecorder.Tests
