@@ -60,7 +60,14 @@ namespace StatsRecorder
 					// counter.
 					var counter = new PerformanceCounter("Process", prcsCounterName, name, true);
 					dicOfProcPrc[name] = counter;
-					counter.NextValue ();
+					try
+					{
+						counter.NextValue ();
+					}
+					catch (InvalidOperationException)
+					{
+						// The process exited after it was listed; the names re-read below leave it out.
+					}
 				}
 				Thread.Sleep(1000);
 				// Names are re-read after the sleep. Processes that exited are skipped, and new
@@ -71,11 +78,18 @@ namespace StatsRecorder
 					if(dicOfProcPrc.ContainsKey(name))
 					{
 						var counter = dicOfProcPrc[name];
-						var val = counter.NextValue ();
-						processesCpu.Add (new ProcessValue {
-							Name = name,
-							Value = (long) (Math.Round(val,0))
-						});
+						try
+						{
+							var val = counter.NextValue ();
+							processesCpu.Add (new ProcessValue {
+								Name = name,
+								Value = (long) (Math.Round(val,0))
+							});
+						}
+						catch (InvalidOperationException)
+						{
+							// The process exited after the names were re-read, so it is left out.
+						}
 					}
 				}
 				// A process's % Processor Time can exceed 100 on several cores, so it is scaled to
@@ -129,13 +143,20 @@ namespace StatsRecorder
 					if(name.Equals("_Total")) continue;
 					// This counter is an instantaneous value, not a rate, so one read is enough
 					// and no priming is needed.
-					using(var counter = new PerformanceCounter("Process", memCounterName, name, true))
+					try
 					{
-						var val = counter.NextValue ();
-						processesMem.Add (new ProcessValue {
-							Name = name,
-							Value = (long) Math.Round(val,0)
-						});
+						using(var counter = new PerformanceCounter("Process", memCounterName, name, true))
+						{
+							var val = counter.NextValue ();
+							processesMem.Add (new ProcessValue {
+								Name = name,
+								Value = (long) Math.Round(val,0)
+							});
+						}
+					}
+					catch (InvalidOperationException)
+					{
+						// The process exited after its name was listed, so it is left out.
 					}
 				}
 				processesMem = processesMem
@@ -169,18 +190,28 @@ namespace StatsRecorder
 							continue;
 						var counter = new PerformanceCounter ("Process", IOCounterName, name, true);
 						dicOfProcFilesIO [name] = counter;
-						counter.NextValue ();
+						try {
+							counter.NextValue ();
+						}
+						catch (InvalidOperationException) {
+							// The process exited after it was listed; the names re-read below leave it out.
+						}
 					}
 					Thread.Sleep (1000);
 					instanceNames = procCatFilesIO.GetInstanceNames ();
 					foreach (string name in instanceNames) {
 						if (dicOfProcFilesIO.ContainsKey (name)) {
 							var counter = dicOfProcFilesIO [name];
-							var val = counter.NextValue ();
-							processesIO.Add (new ProcessValue {
-								Name = name,
-								Value = (long)(Math.Round (val, 0))
-							});
+							try {
+								var val = counter.NextValue ();
+								processesIO.Add (new ProcessValue {
+									Name = name,
+									Value = (long)(Math.Round (val, 0))
+								});
+							}
+							catch (InvalidOperationException) {
+								// The process exited after the names were re-read, so it is left out.
+							}
 						}
 					}
 					// Bytes per second become KB per second.
@@ -281,10 +312,15 @@ namespace StatsRecorder
 					});
 
 					foreach (Process process in allProcesses) {
-						processesProcesses.Add (new ProcessValue {
-							Name = process.ProcessName,
-							Value = process.Threads.Count
-						});
+						try {
+							processesProcesses.Add (new ProcessValue {
+								Name = process.ProcessName,
+								Value = process.Threads.Count
+							});
+						}
+						catch (InvalidOperationException) {
+							// The process exited after it was listed, so it is left out.
+						}
 					}
 					// Threads are summed per process name, so instances of the same program are
 					// combined.

@@ -65,13 +65,13 @@ namespace System.Diagnostics
 
 		/// <summary>
 		/// A rate is the change since the previous read, so its first read is 0. A process or interface
-		/// that has gone reads 0.
+		/// that has gone throws, as on Windows.
 		/// </summary>
 		public float NextValue ()
 		{
 			var sample = Sample ();
 			if (sample == null)
-				return 0;
+				throw new InvalidOperationException ("Instance does not exist: " + InstanceName);
 			if (sample.Length == 1)
 				return (float)sample [0];
 			var value = previous == null ? 0 : (sample [0] - previous [0]) / (sample [1] - previous [1]);
@@ -129,8 +129,13 @@ namespace System.Diagnostics
 		{
 			try {
 				return File.ReadAllLines ("/proc/" + path);
-			} catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
+			} catch (IOException) {
+				// The process has gone.
 				return null;
+			} catch (UnauthorizedAccessException) {
+				// Only the process's tracer may read it, as with /proc/1/io; Windows gives every process's
+				// figures, so these read as missing lines.
+				return new string [0];
 			}
 		}
 

@@ -19,10 +19,15 @@ namespace StatsRecorder.Tests
 		public async Task MonitorTakesASnapshotOfThisMachine ()
 		{
 			AllData data;
-			// A file is written for as long as the sample lasts, so that FileIO has a process to show.
+			// For as long as the sample lasts, a file is written, so that FileIO has a process to show, and
+			// short-lived processes keep exiting between being listed and being read.
 			using (var file = new FileStream (Path.GetTempFileName (), FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose)) {
 				var block = new byte [1 << 20];
 				var sampling = Task.Run (() => Work.Monitor ());
+				var exiting = Task.Run (() => {
+					while (!sampling.IsCompleted)
+						Process.Start (new ProcessStartInfo ("sleep", "0.005") { UseShellExecute = false }).Dispose ();
+				});
 				while (!sampling.IsCompleted) {
 					file.Position = 0;
 					file.Write (block, 0, block.Length);
@@ -30,6 +35,7 @@ namespace StatsRecorder.Tests
 					Thread.Sleep (10);
 				}
 				data = await sampling;
+				await exiting;
 			}
 
 			Assert.Null (data.Error);
