@@ -273,7 +273,7 @@ namespace StatsRecorder
 
 			{
 				var capacity = 0L;
-				var freeSpace = 0L;
+				var usedSpace = 0L;
 				var processesHDD = new List<ProcessValue>();
 				foreach (var drive in DriveInfo.GetDrives())
 				{
@@ -289,11 +289,11 @@ namespace StatsRecorder
 
 					capacity += drive.TotalSize / 1048576;
 					// Summed in MB, as capacity is.
-					freeSpace += (drive.TotalSize - drive.TotalFreeSpace) / 1048576;
+					usedSpace += (drive.TotalSize - drive.TotalFreeSpace) / 1048576;
 				}
 				result.Data.Add(new ResData {
 					MaxValue = capacity,
-					Value = freeSpace,
+					Value = usedSpace,
 					Processes = processesHDD,
 					Resource = Resource.HDD
 				});
