@@ -300,7 +300,7 @@ namespace StatsRecorder
 			}
 
 			{
-				var processesProcesses = new List<ProcessValue>();
+				var processesThreads = new List<ProcessValue>();
 				Process[] allProcesses = null;
 				// The finally block disposes every Process even if reading one of them fails.
 				try {
@@ -313,7 +313,7 @@ namespace StatsRecorder
 
 					foreach (Process process in allProcesses) {
 						try {
-							processesProcesses.Add (new ProcessValue {
+							processesThreads.Add (new ProcessValue {
 								Name = process.ProcessName,
 								Value = process.Threads.Count
 							});
@@ -324,7 +324,7 @@ namespace StatsRecorder
 					}
 					// Threads are summed per process name, so instances of the same program are
 					// combined.
-					processesProcesses = processesProcesses
+					processesThreads = processesThreads
 					.GroupBy (f => f.Name)
 						.Select (f => new ProcessValue {
 							Name = f.Key,
@@ -336,8 +336,8 @@ namespace StatsRecorder
 						.ToList ();
 					// The total counts only the top 10 names.
 					var numberOfThreads = new ResData {
-						Value = processesProcesses.Sum (f => f.Value),
-						Processes = processesProcesses,
+						Value = processesThreads.Sum (f => f.Value),
+						Processes = processesThreads,
 						Resource = Resource.Threads
 					};
 					result.Data.Add (numberOfThreads);
